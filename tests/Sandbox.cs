@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 
 /// <summary>
 /// A temporary folder that is HOME and holds the Mono registry (HKCU under .mono/registry, HKLM
@@ -32,6 +33,27 @@ public sealed class Sandbox : IDisposable
             process.WaitForExit();
             return (process.ExitCode, output.Trim(), error.Result.Trim());
         }
+    }
+
+    /// <summary>The file in which Mono keeps the values of a registry key.</summary>
+    public string KeyFile(string hive, string key)
+    {
+        var root = hive == "HKLM" ? Path.Combine(Dir, "hklm", "LocalMachine") : Path.Combine(Dir, ".mono", "registry", "CurrentUser");
+        return Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+    }
+
+    /// <summary>Replaces the values of a key, given in Mono's form, such as &lt;value name="D" type="int"&gt;7&lt;/value&gt;.</summary>
+    public void SetKey(string hive, string key, string values)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(KeyFile(hive, key)));
+        File.WriteAllText(KeyFile(hive, key), "<values>" + values + "</values>");
+    }
+
+    /// <summary>The values of a key, sorted, or null when the key is absent.</summary>
+    public string[] Values(string hive, string key)
+    {
+        var file = KeyFile(hive, key);
+        return File.Exists(file) ? XDocument.Load(file).Root.Elements().Select(value => value.ToString(SaveOptions.DisableFormatting)).OrderBy(value => value).ToArray() : null;
     }
 
     public void Dispose() { Directory.Delete(Dir, true); }

@@ -62,8 +62,9 @@ public static class UpdateRecovery
     {
         var item = Full(path);
         // After trimming, drive roots such as "C:" are shorter than 4 characters, so they are
-        // rejected along with UNC paths and the Windows folder.
-        if (item.Length < 4 || item.StartsWith(@"\\") || item.Equals(Full(Environment.GetFolderPath(Environment.SpecialFolder.Windows)), StringComparison.OrdinalIgnoreCase))
+        // rejected along with UNC paths and the Windows folder, wherever the system reports one.
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        if (item.Length < 4 || item.StartsWith(@"\\") || (windows != "" && item.Equals(Full(windows), StringComparison.OrdinalIgnoreCase)))
             throw new IOException("Unsafe installation path");
         while (item != null)
         {
