@@ -21,6 +21,7 @@ public sealed class Sandbox : IDisposable
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         info.EnvironmentVariables["HOME"] = Dir;
         info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "hklm");
+        info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
         return Process.Start(info);
     }
 
