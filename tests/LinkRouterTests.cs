@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -132,6 +134,51 @@ public class LinkRouterTests
             foreach (var url in new[] { "ftp://example.com/", "https://user@example.com/", "https://example.com/a b", "https://example.com/" + new string('a', 8192) })
                 Assert.Equal((1, "", "ZenmeNex – Link öffnen: Ungültiger Weblink."), box.Run(exe, url));
             Assert.Equal((1, "", "ZenmeNex – Link öffnen: Kein normaler Browser hinterlegt. Bitte den Standardbrowser in den Windows-Einstellungen auswählen."), box.Run(exe, "https://example.com/"));
+        }
+    }
+
+    /// <summary>Starts the profile manager's stand-in beside AlsaRio.exe, with a stored browser to fall back to.</summary>
+    static Process Manager(Sandbox box, string exe)
+    {
+        File.WriteAllText(Path.Combine(box.Dir, "home", "fallback.json"), "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}");
+        var manager = box.Start(Sandbox.Built("ProfileManager.exe"), exe);
+        while (!File.Exists(Path.Combine(box.Dir, "home", "runtime.json")) && !manager.HasExited) Thread.Sleep(50);
+        return manager;
+    }
+
+    [Fact]
+    public void ALinkIsForwardedToTheRunningManager()
+    {
+        using (var box = new Sandbox())
+        {
+            var exe = Install(box, "home");
+            using (var manager = Manager(box, exe))
+            {
+                Assert.Equal((0, "", ""), box.Run(exe, "https://example.com/forwarded"));
+                manager.Kill();
+                Assert.Equal("https://example.com/forwarded", manager.StandardOutput.ReadToEnd().Trim());
+            }
+        }
+    }
+
+    [Fact]
+    public void AnExpiredOrEndedManagerLeavesTheLinkToTheStoredBrowser()
+    {
+        using (var box = new Sandbox())
+        {
+            var exe = Install(box, "home");
+            using (var manager = Manager(box, exe))
+            {
+                var runtime = Path.Combine(box.Dir, "home", "runtime.json");
+                var state = File.ReadAllText(runtime);
+                File.WriteAllText(runtime, Regex.Replace(state, "\"expires\":\\d+", "\"expires\":0"));
+                Assert.Equal((0, "open https://example.com/expired BrowserHTML", ""), box.Run(exe, "https://example.com/expired"));
+                manager.Kill();
+                manager.WaitForExit();
+                File.WriteAllText(runtime, state);
+                Assert.Equal((0, "open https://example.com/ended BrowserHTML", ""), box.Run(exe, "https://example.com/ended"));
+                Assert.Equal("", manager.StandardOutput.ReadToEnd());
+            }
         }
     }
 }

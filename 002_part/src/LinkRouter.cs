@@ -69,8 +69,10 @@ internal class LinkRouter
     {
         // The start time, as UTC ticks, is compared with the "started" value so that a reused pid
         // belonging to another process is not taken for the manager. "--identity" prints the same
-        // value for a given pid.
-        try { using (Process p = Process.GetProcessById(Convert.ToInt32(state["pid"]))) return !p.HasExited && p.StartTime.ToUniversalTime().Ticks.ToString() == Text(state, "started"); }
+        // value for a given pid on Windows; Mono estimates it anew in each process from a coarse
+        // boot clock, so there the two may be some milliseconds apart.
+        long skew = Type.GetType("Mono.Runtime") == null ? 0 : 100000;
+        try { using (Process p = Process.GetProcessById(Convert.ToInt32(state["pid"]))) return !p.HasExited && Math.Abs(p.StartTime.ToUniversalTime().Ticks - Convert.ToInt64(Text(state, "started"))) <= skew; }
         catch { return false; }
     }
 
