@@ -7,7 +7,8 @@ using Xunit;
 
 public class LinkRouterTests
 {
-    const string Choice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\";
+    const string Choice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\", Command = @"Software\Classes\ZenmeNex.Link\shell\open\command";
+    const string Stored = "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}";
 
     /// <summary>A string value in Mono's registry form.</summary>
     static string Value(string name, string data) { return new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), data).ToString(SaveOptions.DisableFormatting); }
@@ -20,6 +21,8 @@ public class LinkRouterTests
         File.Copy(Sandbox.Built("AlsaRio.exe"), exe);
         return exe;
     }
+
+    static string Home(Sandbox box, string file, string folder = "home") { return Path.Combine(box.Dir, folder, file); }
 
     static void Defaults(Sandbox box, string http, string https)
     {
@@ -48,7 +51,7 @@ public class LinkRouterTests
         {
             var exe = Install(box, "home");
             Defaults(box, "BrowserURL", "BrowserHTML");
-            File.WriteAllText(Path.Combine(box.Dir, "home", "fallback.json"), "{\"http\":\"OldURL\",\"https\":\"OldHTML\",\"progId\":\"ZenmeNex.Link\"}");
+            File.WriteAllText(Home(box, "fallback.json"), "{\"http\":\"OldURL\",\"https\":\"OldHTML\",\"progId\":\"ZenmeNex.Link\"}");
             Assert.Equal((0, "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"fallbackHttp\":\"OldURL\",\"fallbackHttps\":\"OldHTML\",\"current\":\"ZenmeNex.Link\"}", ""), box.Run(exe, "--inspect"));
         }
     }
@@ -61,8 +64,8 @@ public class LinkRouterTests
             var exe = Install(box, "home");
             Defaults(box, "BrowserURL", "BrowserHTML");
             Assert.Equal(0, box.Run(exe, "--register", "").Code);
-            Assert.Equal("{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}", File.ReadAllText(Path.Combine(box.Dir, "home", "fallback.json")));
-            Assert.Matches("^<value name=\"\" type=\"string\">\"/[^\"]+\" \"%1\"</value>$", box.Values("HKCU", @"Software\Classes\ZenmeNex.Link\shell\open\command")[0]);
+            Assert.Equal(Stored, File.ReadAllText(Home(box, "fallback.json")));
+            Assert.Matches("^<value name=\"\" type=\"string\">\"/[^\"]+\" \"%1\"</value>$", box.Values("HKCU", Command)[0]);
             Assert.Equal(new[] { Value("http", "ZenmeNex.Link"), Value("https", "ZenmeNex.Link") }, box.Values("HKCU", @"Software\ZenmeNex\LinkRouter\Capabilities\URLAssociations"));
             Assert.Equal(new[] { Value("ZenmeNex Links", @"Software\ZenmeNex\LinkRouter\Capabilities") }, box.Values("HKCU", @"Software\RegisteredApplications"));
         }
@@ -77,10 +80,10 @@ public class LinkRouterTests
             Defaults(box, "ZenmeNex.Link", "ZenmeNex.Link");
             // Under Mono, --register writes the mono binary into the command, so the release
             // installation's command is written here in the form it has on Windows.
-            box.SetKey("HKCU", @"Software\Classes\ZenmeNex.Link\shell\open\command", Value("", "\"" + Install(box, "release") + "\" \"%1\""));
-            File.WriteAllText(Path.Combine(box.Dir, "release", "fallback.json"), "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}");
+            box.SetKey("HKCU", Command, Value("", "\"" + Install(box, "release") + "\" \"%1\""));
+            File.WriteAllText(Home(box, "fallback.json", "release"), Stored);
             Assert.Equal(0, box.Run(exe, "--register", ".Development").Code);
-            Assert.Equal("{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Path.Combine(box.Dir, "development", "fallback.json")));
+            Assert.Equal("{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Home(box, "fallback.json", "development")));
         }
     }
 
@@ -92,11 +95,11 @@ public class LinkRouterTests
             var exe = Install(box, "home");
             Defaults(box, "ZenmeNex.Link.Other", "ZenmeNex.Link");
             // The release ProgId leads to an installation that names that ProgId again.
-            box.SetKey("HKCU", @"Software\Classes\ZenmeNex.Link\shell\open\command", Value("", "\"" + Install(box, "release") + "\" \"%1\""));
-            File.WriteAllText(Path.Combine(box.Dir, "release", "fallback.json"), "{\"https\":\"ZenmeNex.Link\",\"progId\":\"ZenmeNex.Link\"}");
-            File.WriteAllText(Path.Combine(box.Dir, "home", "fallback.json"), "{\"http\":\"OldURL\",\"https\":\"OldHTML\"}");
+            box.SetKey("HKCU", Command, Value("", "\"" + Install(box, "release") + "\" \"%1\""));
+            File.WriteAllText(Home(box, "fallback.json", "release"), "{\"https\":\"ZenmeNex.Link\",\"progId\":\"ZenmeNex.Link\"}");
+            File.WriteAllText(Home(box, "fallback.json"), "{\"http\":\"OldURL\",\"https\":\"OldHTML\"}");
             Assert.Equal(0, box.Run(exe, "--register", ".Development").Code);
-            Assert.Equal("{\"http\":\"OldURL\",\"https\":\"OldHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Path.Combine(box.Dir, "home", "fallback.json")));
+            Assert.Equal("{\"http\":\"OldURL\",\"https\":\"OldHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Home(box, "fallback.json")));
         }
     }
 
@@ -109,7 +112,7 @@ public class LinkRouterTests
             Defaults(box, "ZenmeNex.Link.Other", "BrowserHTML");
             Assert.Equal(1, box.Run(exe, "--register", ".Beta").Code);
             Assert.Equal((1, "", "Der bisherige Standardbrowser ist nicht hinterlegt. Bitte zuerst in Windows einen normalen Browser für HTTP und HTTPS auswählen und die Einrichtung erneut starten."), box.Run(exe, "--register", ""));
-            Assert.False(File.Exists(Path.Combine(box.Dir, "home", "fallback.json")));
+            Assert.False(File.Exists(Home(box, "fallback.json")));
             Assert.Null(box.Values("HKCU", @"Software\Classes\ZenmeNex.Link"));
         }
     }
@@ -120,7 +123,7 @@ public class LinkRouterTests
         using (var box = new Sandbox())
         {
             var exe = Install(box, "home");
-            File.WriteAllText(Path.Combine(box.Dir, "home", "fallback.json"), "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}");
+            File.WriteAllText(Home(box, "fallback.json"), Stored);
             Assert.Equal((0, "open https://example.com/a%22b?q=%22x%22 BrowserHTML", ""), box.Run(exe, "https://example.com/a\"b?q=\"x\""));
         }
     }
@@ -140,9 +143,9 @@ public class LinkRouterTests
     /// <summary>Starts the profile manager's stand-in beside AlsaRio.exe, with a stored browser to fall back to.</summary>
     static Process Manager(Sandbox box, string exe)
     {
-        File.WriteAllText(Path.Combine(box.Dir, "home", "fallback.json"), "{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link\"}");
+        File.WriteAllText(Home(box, "fallback.json"), Stored);
         var manager = box.Start(Sandbox.Built("ProfileManager.exe"), exe);
-        while (!File.Exists(Path.Combine(box.Dir, "home", "runtime.json")) && !manager.HasExited) Thread.Sleep(50);
+        while (!File.Exists(Home(box, "runtime.json")) && !manager.HasExited) Thread.Sleep(50);
         return manager;
     }
 
@@ -169,7 +172,7 @@ public class LinkRouterTests
             var exe = Install(box, "home");
             using (var manager = Manager(box, exe))
             {
-                var runtime = Path.Combine(box.Dir, "home", "runtime.json");
+                var runtime = Home(box, "runtime.json");
                 var state = File.ReadAllText(runtime);
                 File.WriteAllText(runtime, Regex.Replace(state, "\"expires\":\\d+", "\"expires\":0"));
                 Assert.Equal((0, "open https://example.com/expired BrowserHTML", ""), box.Run(exe, "https://example.com/expired"));
