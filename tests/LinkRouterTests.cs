@@ -24,6 +24,17 @@ public class LinkRouterTests
 
     static string Home(Sandbox box, string file, string folder = "home") { return Path.Combine(box.Dir, folder, file); }
 
+    /// <summary>
+    /// A release installation, registered for the release ProgId, with the given fallback.json. Under
+    /// Mono, --register writes the mono binary into the command, so it is written here in the form
+    /// it has on Windows.
+    /// </summary>
+    static void Release(Sandbox box, string fallback)
+    {
+        box.SetKey("HKCU", Command, Value("", "\"" + Install(box, "release") + "\" \"%1\""));
+        File.WriteAllText(Home(box, "fallback.json", "release"), fallback);
+    }
+
     static void Defaults(Sandbox box, string http, string https)
     {
         box.SetKey("HKCU", Choice + @"http\UserChoice", Value("ProgId", http));
@@ -78,10 +89,7 @@ public class LinkRouterTests
         {
             var exe = Install(box, "development");
             Defaults(box, "ZenmeNex.Link", "ZenmeNex.Link");
-            // Under Mono, --register writes the mono binary into the command, so the release
-            // installation's command is written here in the form it has on Windows.
-            box.SetKey("HKCU", Command, Value("", "\"" + Install(box, "release") + "\" \"%1\""));
-            File.WriteAllText(Home(box, "fallback.json", "release"), Stored);
+            Release(box, Stored);
             Assert.Equal(0, box.Run(exe, "--register", ".Development").Code);
             Assert.Equal("{\"http\":\"BrowserURL\",\"https\":\"BrowserHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Home(box, "fallback.json", "development")));
         }
@@ -95,8 +103,7 @@ public class LinkRouterTests
             var exe = Install(box, "home");
             Defaults(box, "ZenmeNex.Link.Other", "ZenmeNex.Link");
             // The release ProgId leads to an installation that names that ProgId again.
-            box.SetKey("HKCU", Command, Value("", "\"" + Install(box, "release") + "\" \"%1\""));
-            File.WriteAllText(Home(box, "fallback.json", "release"), "{\"https\":\"ZenmeNex.Link\",\"progId\":\"ZenmeNex.Link\"}");
+            Release(box, "{\"https\":\"ZenmeNex.Link\",\"progId\":\"ZenmeNex.Link\"}");
             File.WriteAllText(Home(box, "fallback.json"), "{\"http\":\"OldURL\",\"https\":\"OldHTML\"}");
             Assert.Equal(0, box.Run(exe, "--register", ".Development").Code);
             Assert.Equal("{\"http\":\"OldURL\",\"https\":\"OldHTML\",\"progId\":\"ZenmeNex.Link.Development\"}", File.ReadAllText(Home(box, "fallback.json")));
