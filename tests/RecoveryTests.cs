@@ -57,10 +57,13 @@ public class RecoveryTests
             File.WriteAllText(Path.Combine(app, "added.dll"), "added");
             box.SetKey("HKCU", InstallKey, "<value name=\"D\" type=\"int\">8</value><value name=\"Added\" type=\"string\">x</value>");
             box.SetKey("HKCU", UninstallKey, "<value name=\"DisplayName\" type=\"string\">TabGecko</value>");
-            Assert.Equal(0, Recover(box, "restore", app).Code);
+            // A key that was absent goes with the subkeys the update gave it.
+            box.SetKey("HKCU", UninstallKey + @"\Sub", "");
+            Assert.Equal((0, "", ""), Recover(box, "restore", app));
             Assert.Equal(files, Files(app));
             Assert.Equal(values, box.Values("HKCU", InstallKey));
             Assert.Null(box.Values("HKCU", UninstallKey));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(box.KeyFile("HKCU", UninstallKey))));
             // The journal is now finished, so a second restore changes nothing.
             File.WriteAllText(Path.Combine(app, "TabGecko.exe"), "new exe");
             Assert.Equal(0, Recover(box, "restore", app).Code);

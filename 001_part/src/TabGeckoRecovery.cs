@@ -163,7 +163,7 @@ public static class UpdateRecovery
             {
                 if (!item.Present)
                 {
-                    hive.DeleteSubKey(item.Path, false);
+                    hive.DeleteSubKeyTree(item.Path, false);
                     continue;
                 }
                 using (var key = hive.CreateSubKey(item.Path))
