@@ -27,7 +27,7 @@ internal static class ProfileManager
         var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1);
         // The file lives in AlsaRio.exe's home, the parent of its folder, and is swapped in whole.
         string target = Path.Combine(Directory.GetParent(Path.GetDirectoryName(router)).FullName, "runtime.json"), temp = target + ".tmp";
-        long expires = (DateTime.UtcNow.AddDays(1).Ticks - 621355968000000000L) / 10000;
+        long expires = (DateTime.UtcNow.AddDays(1).Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond;
         File.WriteAllText(temp, json.Serialize(new Dictionary<string, object> { { "pid", pid }, { "started", started }, { "expires", expires }, { "pipe", pipe }, { "token", token } }));
         if (File.Exists(target)) File.Replace(temp, target, null);
         else File.Move(temp, target);

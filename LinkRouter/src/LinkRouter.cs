@@ -71,7 +71,7 @@ internal class LinkRouter
         // belonging to another process is not taken for the manager. "--identity" prints the same
         // value for a given pid on Windows; Mono estimates it anew in each process from a coarse
         // boot clock, so there the two may be some milliseconds apart.
-        long skew = Type.GetType("Mono.Runtime") == null ? 0 : 100000;
+        long skew = Type.GetType("Mono.Runtime") == null ? 0 : 10 * TimeSpan.TicksPerMillisecond;
         try { using (Process p = Process.GetProcessById(Convert.ToInt32(state["pid"]))) return !p.HasExited && Math.Abs(p.StartTime.ToUniversalTime().Ticks - Convert.ToInt64(Text(state, "started"))) <= skew; }
         catch { return false; }
     }
@@ -83,9 +83,9 @@ internal class LinkRouter
         {
             var state = Read("runtime.json");
             // The expiry is compared in Unix epoch milliseconds: 621355968000000000 ticks is
-            // 1970-01-01, and ticks divided by 10000 gives milliseconds. The manager process must
-            // also still match its recorded pid and start time.
-            if (!ManagerAlive(state) || Convert.ToInt64(state["expires"]) < (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000) return false;
+            // 1970-01-01. The manager process must also still match its recorded pid and start
+            // time.
+            if (!ManagerAlive(state) || Convert.ToInt64(state["expires"]) < (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerMillisecond) return false;
             using (NamedPipeClientStream stream = new NamedPipeClientStream(".", Text(state, "pipe"), PipeDirection.InOut, PipeOptions.Asynchronous))
             {
                 stream.Connect(600);
